@@ -5,6 +5,8 @@ using System.Windows.Forms;
 
 namespace PriroTix
 {
+    internal enum ActionGlyph { Preview, Repair, Search, Cancel, Help, Refresh, Copy }
+
     // Monochrome glyphs for action buttons, drawn in the button's own foreground color.
     internal static class ActionIcons
     {

@@ -6,6 +6,8 @@ using System.ServiceProcess;
 
 namespace PriroTix
 {
+    internal enum HealthState { Ready, Info, Warning, Unknown }
+
     /// <summary>
     /// A small, deterministic overview for non-technical readers. It reports facts without trend
     /// terminology such as "stable", "improving" or "worsening".

@@ -123,7 +123,7 @@ namespace PriroTix
                         results.SelectionStart = results.TextLength;
                         // Unknown values get the same colour as warnings. High contrast always
                         // uses the system text colour.
-                        results.SelectionColor = Theme.HighContrast ? SystemColors.WindowText : row.State == HealthState.Ok ? Theme.Success : (row.State == HealthState.Warning || row.State == HealthState.Unknown ? Theme.Warning : Theme.Text);
+                        results.SelectionColor = Theme.HighContrast ? SystemColors.WindowText : row.State == HealthState.Ready ? Theme.Success : (row.State == HealthState.Warning || row.State == HealthState.Unknown ? Theme.Warning : Theme.Text);
                         results.AppendText(row.ToDisplay() + Environment.NewLine);
                     }
                     results.Select(0, 0);

@@ -14,6 +14,19 @@ using System.Globalization;
 using System.Threading.Tasks;
 
 namespace PriroTix {
+    /// <summary>Everything Executor does to Windows goes through these calls.</summary>
+    public interface ISystem {
+        int Run(string exe, string args, out string output);
+        void Start(string exe);
+        string ServiceStop(string name);
+        string ServiceStart(string name);
+        string ClearFolder(string path, out int count);
+        string RenameFolder(string path, string newName);
+        string MoveFiles(string dir, string pattern, string backupDir, out int count);
+    }
+
+    public enum WorkerOutcome { Success, Failure, Unconfirmed }
+
     public class RealSystem : ISystem {
         public virtual int Run(string exe, string args, out string output) {
             // Both streams are redirected, so they are drained asynchronously below before waiting

@@ -68,13 +68,14 @@ namespace PriroTix
             return new Env { SystemRoot = WindowsDir(), LocalAppData = lad, DataDir = Path.Combine(lad, "PriroTix") };
         }
 
-        // Windows-Verzeichnis: offizieller Pfad, notfalls C:\Windows.
+        // Windows-Verzeichnis: offizieller Pfad, sonst SystemRoot, notfalls C:\Windows.
         public static string WindowsDir()
         {
-            // If the known-folder lookup returns null or empty, the path falls back to C:\Windows.
+            // If the known-folder lookup returns null or empty, the SystemRoot environment
+            // variable is used, and without it the path falls back to C:\Windows.
             string w = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             if (!string.IsNullOrEmpty(w)) return w;
-            return @"C:\Windows";
+            return Environment.GetEnvironmentVariable("SystemRoot") ?? @"C:\Windows";
         }
 
         public string Sys32(string exe) { return Path.Combine(SystemRoot, "System32", exe); }

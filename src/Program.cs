@@ -111,9 +111,10 @@ namespace PriroTix
                     Out("Riskante Aktion nicht ausgeführt. Nur nach Prüfung und Wiederherstellungspunkt zusätzlich --confirm-risk angeben.");
                     return 3;
                 }
-                bool needsRestart;
+                bool cancelled;
                 // A failed run reports 4 instead of 1 when the action says a restart is needed.
-                if (!App.Run(action, env, Out, out needsRestart).Success) { return needsRestart ? 4 : 1; }
+                // The out value only tells that the Windows prompt was cancelled.
+                if (!App.Run(action, env, Out, out cancelled).Success) { return action.NeedsRestart ? 4 : 1; }
                 return 0;
             }
 

@@ -19,7 +19,9 @@ namespace PriroTix
             button.ForeColorChanged += (sender, e) => ApplyColor(button, glyph);
             button.EnabledChanged += (sender, e) => ApplyColor(button, glyph);
             button.SystemColorsChanged += (sender, e) => ApplyColor(button, glyph);
+#if !MONO
             button.DpiChangedAfterParent += (sender, e) => ApplyColor(button, glyph);
+#endif
             // The button owns its current glyph bitmap. ApplyColor frees each one it replaces, and
             // this handler frees the last.
             button.Disposed += delegate { if (button.Image != null) button.Image.Dispose(); };
@@ -33,7 +35,12 @@ namespace PriroTix
             if (button.IsDisposed) { return; }
             // Size scales from 16 px at 96 DPI and never drops below 16; at 144 DPI it is 16 * 144
             // / 96 = 24 px, and integer division rounds 120 DPI down to 20 px.
+#if MONO
+            // Mono's Windows Forms has no DeviceDpi and no DPI events; its screens count as 96 DPI.
+            int size = 16;
+#else
             int size = Math.Max(16, 16 * button.DeviceDpi / 96);
+#endif
             // Disabled buttons use GrayText under high contrast and Theme.Muted otherwise, so the
             // glyph does not keep the enabled foreground color.
             Color ink = button.Enabled ? button.ForeColor : Theme.HighContrast ? SystemColors.GrayText : Theme.Muted;

@@ -32,7 +32,13 @@ namespace PriroTix
             // A GDI PrivateFontCollection must survive the complete painting lifetime.
             // ProcessExit is the owner; do not dispose it from the control Disposed event.
             label.UseCompatibleTextRendering = true;
+#if MONO
+            // Mono's libgdiplus draws a font of a private collection as empty boxes; the same
+            // family by name comes from fontconfig, where start.sh makes this font known.
+            Font title = new Font(fonts.Families[0].Name, 21f, FontStyle.Regular, GraphicsUnit.Point);
+#else
             Font title = new Font(fonts.Families[0], 21f, FontStyle.Regular, GraphicsUnit.Point);
+#endif
             label.Font = title;
             // The Font belongs to this label and is disposed with it. The shared collection is
             // not.

@@ -480,6 +480,8 @@ namespace PriroTix
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
+            // Escape closes the window from anywhere in it. FormClosing still refuses while busy.
+            if (keyData == Keys.Escape) { Close(); return true; }
             if (flatNavigation && pageHost != null && pageHost.TabPages.Count > 0)
             {
                 // With flat navigation, Ctrl+Tab and Ctrl+Shift+Tab are handled at form level. The

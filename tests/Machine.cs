@@ -19,7 +19,7 @@ namespace PriroTix.Tests
         {
             Directory.CreateDirectory(Root);
             // cp keeps the tools' executable bits.
-            Process.Start("cp", "-r \"" + Path.Combine(Repo, "stubs", "windows") + "\" \"" + Windows + "\"").WaitForExit();
+            using (Process cp = Process.Start("cp", "-r \"" + Path.Combine(Repo, "stubs", "windows") + "\" \"" + Windows + "\"")) { cp.WaitForExit(); }
             Directory.CreateDirectory(Path.Combine(Windows, "System32", "spool", "PRINTERS"));
             Directory.CreateDirectory(Path.Combine(Windows, "System32", "Tasks"));
             Directory.CreateDirectory(DataDir);

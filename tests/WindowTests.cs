@@ -61,10 +61,10 @@ namespace PriroTix.Tests
                 Assert.StartsWith("TROCKENLAUF: DNS-Cache leeren", Text("Ablaufprotokoll der gewählten Aktion"));
                 Assert.False(File.Exists(Path.Combine(machine.Windows, "tools.log")));
 
-                Assert.Equal(1, Answering("Abbrechen", () => Click("&Reparatur starten …")));
+                Assert.Equal(new[] { "Reparatur bestätigen" }, Answering("Abbrechen", () => Click("&Reparatur starten …")));
                 Assert.Equal("Status: Abgebrochen", Status());
 
-                Assert.Equal(1, Answering("Reparatur ausführen", () => Click("&Reparatur starten …")));
+                Assert.Equal(new[] { "Reparatur bestätigen" }, Answering("Reparatur ausführen", () => Click("&Reparatur starten …")));
                 await Until(() => Status() == "Status: Erfolgreich");
                 Assert.Contains("Ergebnis: OK", Text("Ablaufprotokoll der gewählten Aktion"));
                 Assert.Equal("DNS-Cache leeren – Erfolgreich", list.Items[1]);
@@ -72,9 +72,10 @@ namespace PriroTix.Tests
                 Assert.Contains("dns-cache  OK", machine.Protocol);
 
                 list.SelectedIndex = 2;
-                Assert.Equal(2, Answering("Reparatur ausführen|Abbrechen", () => Click("&Reparatur starten …")));
+                Assert.Equal(new[] { "Reparatur bestätigen", "Riskante Aktion bestätigen" }, Answering("Reparatur ausführen|Abbrechen", () => Click("&Reparatur starten …")));
+                Assert.Equal("Status: Abgebrochen", Status());
 
-                Assert.Equal(1, Answering("", () => Click("&Hilfe und Sicherheit"), "Hilfe und Sicherheit"));
+                Assert.Equal(new[] { "Hilfe und Sicherheit" }, Answering("", () => Click("&Hilfe und Sicherheit")));
                 foreach (Button button in new[] { "&Trockenlauf", "&Reparatur starten …", "&Hilfe und Sicherheit" }.Select(Find))
                 {
                     Assert.NotNull(button.Image);
@@ -214,27 +215,34 @@ namespace PriroTix.Tests
 
         /// <summary>
         /// Does what opens modal windows; each one that opens is answered with the next button text
-        /// of the list ("" closes it). Returns how many opened.
+        /// of the list ("" closes it). Returns their titles.
         /// </summary>
-        private int Answering(string buttons, Action open, string title = null)
+        private List<string> Answering(string buttons, Action open)
         {
             var answers = new Queue<string>(buttons.Split('|'));
-            var seen = new HashSet<Form>();
+            var seen = new List<Form>();
+            var titles = new List<string>();
+            Exception failure = null;
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible && !seen.Contains(f)).ToList())
                 {
                     seen.Add(dialog);
-                    if (title != null) { Assert.Equal(title, dialog.Text); }
-                    string answer = answers.Dequeue();
-                    if (answer == "") { dialog.Close(); }
-                    else { All<Button>(dialog).Single(b => b.Text == answer).PerformClick(); }
+                    titles.Add(dialog.Text);
+                    try
+                    {
+                        string answer = answers.Dequeue();
+                        if (answer == "") { dialog.Close(); }
+                        else { All<Button>(dialog).Single(b => b.Text == answer).PerformClick(); }
+                    }
+                    catch (Exception e) { failure = failure ?? e; dialog.Close(); }
                 }
             };
             timer.Start();
             try { open(); } finally { timer.Dispose(); }
-            return seen.Count;
+            if (failure != null) { ExceptionDispatchInfo.Capture(failure).Throw(); }
+            return titles;
         }
 
         private List<RadioButton> Navigation() { return All<RadioButton>().ToList(); }

@@ -223,10 +223,10 @@ namespace PriroTix
                     // skips that task.
                     try
                     {
-                        // TrimStart removes the separator whether or not tasksRoot ends in a
-                        // backslash, so rel looks like `Vendor\Task`, which the prefix test below
-                        // relies on.
-                        string rel = f.Substring(tasksRoot.Length).TrimStart('\\');
+                        // Slashes become backslashes, and TrimStart removes the separator whether or
+                        // not tasksRoot ends in one, so rel looks like `Vendor\Task`, which the prefix
+                        // test below relies on.
+                        string rel = f.Substring(tasksRoot.Length).Replace('/', '\\').TrimStart('\\');
                         if (rel.StartsWith(@"Microsoft\Windows\", StringComparison.OrdinalIgnoreCase)) continue;
                         string xml = System.IO.File.ReadAllText(f);
                         AutostartEntry e = ParseTaskXml(xml, rel);

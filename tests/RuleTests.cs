@@ -55,14 +55,17 @@ namespace PriroTix.Tests
         }
 
         [Fact]
-        public void TaskReaderSkipsBrokenFiles()
+        public void TaskReaderSkipsBrokenFilesAndWindowsOwnTasks()
         {
             string root = machine.File32("Tasks");
             Directory.CreateDirectory(Path.Combine(root, "Vendor"));
+            Directory.CreateDirectory(Path.Combine(root, "Microsoft", "Windows", "Defrag"));
             File.WriteAllText(Path.Combine(root, "Vendor", "Ok"), string.Format(Task, "<LogonTrigger/>", ""));
+            File.WriteAllText(Path.Combine(root, "Microsoft", "Windows", "Defrag", "Scheduled"), string.Format(Task, "<LogonTrigger/>", ""));
             File.WriteAllText(Path.Combine(root, "Vendor", "Broken"), "<Task>");
             var list = new List<AutostartEntry>();
             Autostart.ReadTasks(list, root);
+            Assert.Equal(@"Vendor\Ok", list.Single().Name);
             Assert.Equal("tool.exe", Path.GetFileName(list.Single().ExePath.Replace('\\', '/')));
         }
 

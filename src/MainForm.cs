@@ -455,12 +455,12 @@ namespace PriroTix
             list.FontChanged += (s, e) => list.ItemHeight = Math.Max(50, list.Font.Height * 3 + 10);
             tips.SetToolTip(btnDry, btnDry.AccessibleDescription);
             tips.SetToolTip(btnRun, btnRun.AccessibleDescription);
-            if (actions.Count > 0) list.SelectedIndex = 0;
             Shown += (s, e) =>
             {
                 // The clip is applied once more after the form is first shown, once final sizes
                 // are known.
                 tabs.ClipChrome();
+                if (actions.Count > 0) list.SelectedIndex = 0;
                 list.Focus();
             };
         }

@@ -32,6 +32,9 @@ namespace PriroTix.Tests
         {
             OnUiThread(async () =>
             {
+                ListBox list = All<ListBox>().Single();
+                Assert.Equal(0, list.SelectedIndex);
+                Assert.Equal(0, list.TopIndex);
                 Label heading = All<Label>().Single(l => l.Text == "DW FixIt-Kasten");
                 Assert.Equal("RaldaZo Ware Blackletter", heading.Font.Name);
                 TabControl pages = All<TabControl>().Single();

@@ -181,15 +181,15 @@ namespace PriroTix
         }
 
         /// <summary>
-        /// Every failure is swallowed. An unreadable folder yields nothing, and an unreadable or
-        /// malformed task file is skipped without stopping the others.
+        /// Every failure is swallowed. An unreadable folder skips only its own tasks, and an
+        /// unreadable or malformed task file is skipped without stopping the others.
         /// </summary>
         public static void ReadTasks(List<AutostartEntry> list, string tasksRoot)
         {
             try
             {
                 if (string.IsNullOrEmpty(tasksRoot) || !Directory.Exists(tasksRoot)) return;
-                foreach (var file in Directory.EnumerateFiles(tasksRoot, "*", SearchOption.AllDirectories))
+                foreach (var file in TaskFiles(tasksRoot, new List<string>()))
                 {
                     try
                     {
@@ -206,6 +206,18 @@ namespace PriroTix
                 }
             }
             catch { }
+        }
+
+        // Reads the folders one at a time, so one that cannot be read does not end the scan.
+        private static List<string> TaskFiles(string dir, List<string> found)
+        {
+            try
+            {
+                found.AddRange(Directory.GetFiles(dir));
+                foreach (var sub in Directory.GetDirectories(dir)) TaskFiles(sub, found);
+            }
+            catch { }
+            return found;
         }
 
         /// <summary>

@@ -213,11 +213,9 @@ namespace PriroTix
             {
                 // A missing or empty root adds nothing.
                 if (string.IsNullOrEmpty(tasksRoot) || !System.IO.Directory.Exists(tasksRoot)) return;
-                // The files are enumerated lazily. An error while enumerating leaves this loop and
-                // is caught by the outer catch, and entries added up to that point stay in the
-                // list.
-                foreach (string f in System.IO.Directory.EnumerateFiles(tasksRoot, "*",
-                                 System.IO.SearchOption.AllDirectories))
+                // TaskFiles reads the folders one at a time, so a folder that cannot be read (access
+                // denied without administrator rights) skips only its own tasks.
+                foreach (string f in TaskFiles(tasksRoot, new List<string>()))
                 {
                     // Each file has its own catch, so one unreadable file or malformed XML only
                     // skips that task.
@@ -236,6 +234,17 @@ namespace PriroTix
                 }
             }
             catch { /* ruhig */ }
+        }
+
+        private static List<string> TaskFiles(string dir, List<string> found)
+        {
+            try
+            {
+                found.AddRange(System.IO.Directory.GetFiles(dir));
+                foreach (string sub in System.IO.Directory.GetDirectories(dir)) TaskFiles(sub, found);
+            }
+            catch { /* ruhig */ }
+            return found;
         }
 
         /// <summary>

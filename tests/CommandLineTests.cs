@@ -144,6 +144,18 @@ namespace PriroTix.Tests
             Assert.Contains("Contoso\\Helfer  [Aufgabenplanung, bei Anmeldung (nur Anzeige)]\n  Befehl: C:\\Users\\erika\\Downloads\\helfer.exe /still\n" +
                 "  Einfluss: unbekannt\n  Unbekannter Eintrag.", output);
             Assert.Contains("Auffällig: Der Pfad liegt in einem temporären oder Downloads-Ordner.", output);
+
+            // Without administrator rights: the folder that the scan meets first cannot be read, and
+            // the tasks in the folders after it still count.
+            foreach (string vendor in new[] { "Fabrikam", "Northwind" })
+            {
+                Directory.CreateDirectory(machine.File32("Tasks", vendor));
+                File.Copy(machine.File32("Tasks", "Contoso", "Helfer"), machine.File32("Tasks", vendor, "Helfer"));
+            }
+            using (var chmod = System.Diagnostics.Process.Start("chmod", "000 \"" + Directory.GetDirectories(machine.File32("Tasks"))[0] + "\"")) { chmod.WaitForExit(); }
+            machine.WithoutFileRights = true;
+            Assert.Equal(0, machine.Run(out output, "--autostart"));
+            Assert.Equal(2, output.Split('\n').Count(l => l.EndsWith("\\Helfer  [Aufgabenplanung, bei Anmeldung (nur Anzeige)]")));
         }
 
         [Fact]

@@ -56,10 +56,17 @@ namespace PriroTix.Tests
             Environment.SetEnvironmentVariable("FONTCONFIG_FILE", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fonts", "fonts.conf"));
         }
 
+        /// <summary>
+        /// Runs start.sh without root's right to read any file, so file rights hold as for a user
+        /// without administrator rights.
+        /// </summary>
+        public bool WithoutFileRights;
+
         /// <summary>Runs start.sh with the arguments; returns the exit code and what it printed.</summary>
         public int Run(out string output, params string[] args)
         {
-            var psi = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "start.sh") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            string command = "\"" + Path.Combine(Repo, "start.sh") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""));
+            var psi = new ProcessStartInfo(WithoutFileRights ? "setpriv" : "bash", (WithoutFileRights ? "--bounding-set=-dac_override,-dac_read_search bash " : "") + command)
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8

@@ -232,6 +232,7 @@ namespace PriroTix
             { doc.Load(xr); }
             bool logon = false, boot = false, disabled = false;
             string cmd = null, args = null;
+            XmlNode exec = null;
             // This matches on LocalName, so the task schema's XML namespace does not need to be
             // handled.
             foreach (XmlNode n in doc.SelectNodes("//*"))
@@ -248,10 +249,11 @@ namespace PriroTix
                         break;
                     case "Command":
                         // Only the first Exec action is shown. Later actions are not listed.
-                        if (cmd == null && parent == "Exec") cmd = n.InnerText.Trim();
+                        if (cmd == null && parent == "Exec") { cmd = n.InnerText.Trim(); exec = n.ParentNode; }
                         break;
                     case "Arguments":
-                        if (args == null && parent == "Exec") args = n.InnerText.Trim();
+                        // Arguments belong to the Exec action whose command is shown.
+                        if (args == null && n.ParentNode == exec) args = n.InnerText.Trim();
                         break;
                 }
             }

@@ -271,6 +271,7 @@ namespace PriroTix
             // A task without Settings/Enabled counts as enabled.
             bool logon = false, boot = false, enabled = true;
             string command = null, arguments = null;
+            XmlNode exec = null;
             // Elements are compared by LocalName, so the task namespace does not affect matching.
             // All elements are visited in document order.
             XmlNodeList all = doc.SelectNodes("//*");
@@ -290,10 +291,11 @@ namespace PriroTix
                         break;
                     case "Command":
                         // Only the first Exec action is used, and later actions are ignored.
-                        if (command == null && parent == "Exec") command = n.InnerText.Trim();
+                        if (command == null && parent == "Exec") { command = n.InnerText.Trim(); exec = n.ParentNode; }
                         break;
                     case "Arguments":
-                        if (arguments == null && parent == "Exec") arguments = n.InnerText.Trim();
+                        // The arguments come from the same Exec action as the command.
+                        if (arguments == null && n.ParentNode == exec) arguments = n.InnerText.Trim();
                         break;
                 }
             }

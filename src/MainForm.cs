@@ -116,7 +116,7 @@ namespace PriroTix
             // states is parallel to actions. Index i in the list, actions and states always refers
             // to the same repair.
             states = actions.Select(_ => new ViewState()).ToArray();
-            Text = "DW FixIt-Kasten 1.2.3";
+            Text = "DW FixIt-Kasten " + App.Version;
             Font = Theme.Body;
             AutoScaleMode = AutoScaleMode.Dpi;
             MinimumSize = new System.Drawing.Size(740, 620);
@@ -227,7 +227,7 @@ namespace PriroTix
             {
                 root.Controls.Add(tabs, 0, 1);
             }
-            var footer = LabelOf("Version 1.2.3 · RaldaZo-Ware · Erika Mustermann", Theme.KpiLabel);
+            var footer = LabelOf("Version " + App.Version + " · RaldaZo-Ware · Erika Mustermann", Theme.KpiLabel);
             root.Controls.Add(footer, 0, 2);
             Controls.Add(root);
             // Closing is refused while busy. The awaited continuation in Go still writes to the
@@ -271,27 +271,7 @@ namespace PriroTix
             left.Controls.Add(list, 0, 1);
 
             var help = new ReadableButton { Text = "&Hilfe und Sicherheit", TabIndex = 1 };
-            help.Click += (s, e) => MessageBox.Show(this,
-                "DW FixIt-Kasten - Nutzung\n\n" +
-                "REPARATUREN\n" +
-                "- Links eine Reparatur wählen. Rechts stehen Erklärung, Auswirkung, Warnhinweis und die genauen Schritte.\n" +
-                "- 'Trockenlauf' zeigt die Schritte nur an und verändert nichts.\n" +
-                "- 'Ausführen' fragt ausdrücklich nach. Riskante Aktionen (Netzwerk zurücksetzen) fragen ein zweites Mal.\n" +
-                "- Aktionen mit Administratorrechten lösen die Windows-Abfrage aus. Das Programm selbst läuft ohne Administratorrechte.\n" +
-                "- Jede Ausführung wird im Reiter 'Protokoll' festgehalten.\n\n" +
-                "DIAGNOSE\n" +
-                "- Freier Platz auf dem Systemlaufwerk und Zustände ausgewählter Windows-Dienste. Keine Änderung, keine automatische Ursachendiagnose.\n" +
-                "- Bei Bedarf kann die Momentaufnahme ausdrücklich in die Zwischenablage kopiert werden.\n\n" +
-                "AUTOSTART\n" +
-                "- Zeigt Programme, die mit Windows starten (Registry, Startordner, Aufgabenplanung mit Anmelde- oder Startauslöser), mit einer allgemeinen Erklärung. Nur Anzeige: Es wird nichts geändert.\n" +
-                "  Zum Deaktivieren: Task-Manager > Autostart.\n\n" +
-                "GRENZEN\n" +
-                "- Kein Registry-Optimierer, keine automatische Ursachenanalyse. Eine Reparatur hilft nur, wenn die Ursache zutrifft.\n" +
-                "- Netzwerk zurücksetzen: tiefer Eingriff, Neustart nötig, vorher Wiederherstellungspunkt anlegen.\n" +
-                "- Druckerwarteschlange leeren: wartende Druckaufträge werden endgültig gelöscht.\n\n" +
-                "DATENSCHUTZ\n" +
-                "- Keine Netzwerkverbindung, keine Telemetrie. Das Protokoll bleibt lokal und speichert neue Läufe ohne Roh-Befehlsausgabe; eine vorherige Datei kann ältere Einträge enthalten.\n\n" +
-                "Lizenz: MIT. Keine Gewährleistung.\nKontakt: https://hilfeseite.example/",
+            help.Click += (s, e) => MessageBox.Show(this, Texts.Usage,
                 "Hilfe und Sicherheit", MessageBoxButtons.OK, MessageBoxIcon.Information);
             left.Controls.Add(help, 0, 2);
             fixLayout.Controls.Add(left, 0, 0);

@@ -49,7 +49,7 @@ namespace PriroTix
                 Out(Texts.CliHelp);
                 return 0;
             }
-            if (first == "--version") { Out("DW FixIt-Kasten 1.2.3"); return 0; }
+            if (first == "--version") { Out("DW FixIt-Kasten " + App.Version); return 0; }
             if (first == "--worker")
             {
                 // Exactly two values must follow, otherwise usage error 2.

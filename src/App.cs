@@ -45,7 +45,7 @@ namespace PriroTix
             // leading whitespace is trimmed. A failed run counts as unconfirmed when any line
             // starts with UNBESTÄTIGT:.
             string result = cancelled ? "Durch Benutzer abgebrochen; keine Reparatur gestartet." :
-                (res.Success ? (res.Lines.Exists(delegate (string s) { return s.TrimStart(new char[0]).StartsWith("WARNUNG", StringComparison.Ordinal); }) ? "Mit Hinweisen abgeschlossen." : "Abgeschlossen.") :
+                (res.Success ? (res.Lines.Exists(delegate (string s) { return s.TrimStart().StartsWith("WARNUNG", StringComparison.Ordinal); }) ? "Mit Hinweisen abgeschlossen." : "Abgeschlossen.") :
                  (res.Lines.Exists(delegate (string s) { return s.StartsWith("UNBESTÄTIGT:", StringComparison.Ordinal); }) ? "Ausgang nicht bestätigt. Änderungen können bereits erfolgt sein." : "Fehler gemeldet."));
             // A failed log write only appends a warning line. It never changes res.Success.
             if (!Protocol.TryRecord(env, a.Id, false, res.Success, result, log)) { res.Lines.Add("WARNUNG: Das lokale Protokoll konnte nicht gespeichert werden."); }
@@ -62,9 +62,8 @@ namespace PriroTix
                 result.Lines.Add(line);
                 if (display != null) { display(line); }
             };
-            string dataDir = env.DataDir;
             // One result file per run.
-            string resultFile = Path.Combine(dataDir, "lauf-" + Guid.NewGuid().ToString("N") + ".txt");
+            string resultFile = Path.Combine(env.DataDir, "lauf-" + Guid.NewGuid().ToString("N") + ".txt");
             try { Directory.CreateDirectory(env.DataDir); }
             catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
             { keep("FEHLER: Der lokale Datenordner ist nicht verfügbar. Es wurde keine Reparatur gestartet."); return result; }

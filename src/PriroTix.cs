@@ -179,7 +179,7 @@ namespace PriroTix {
                             target = Path.Combine(backupDir,
                                 Guid.NewGuid().ToString("N").Substring(0, 6) + "-" + Path.GetFileName(f));
                         File.Move(f, target); count++;
-                    } catch (Exception ox) { if (firstError == null) firstError = f + ": " + ox.Message; }
+                    } catch (Exception ex) { if (firstError == null) firstError = f + ": " + ex.Message; }
                 }
                 return firstError;
             } catch (Exception ex) { return ex.Message; }

@@ -153,8 +153,8 @@ namespace PriroTix
                 Warning = "Der Updateverlauf in den Einstellungen kann danach leer erscheinen, und Updates werden erneut gesucht. Der umbenannte Ordner belegt Platz und kann später von Ihnen gelöscht werden.",
                 NeedsAdmin = true
             };
-            // The services are restarted in reverse order of stopping: wuauserv, then bits, then
-            // bits, then wuauserv.
+            // The services are started again in reverse order of stopping: wuauserv and bits are
+            // stopped, then bits and wuauserv are started.
             a4.Steps.Add(new Step { Kind = StepKind.ServiceStop, Name = "wuauserv" });
             a4.Steps.Add(new Step { Kind = StepKind.ServiceStop, Name = "bits" });
             a4.Steps.Add(new Step { Kind = StepKind.RenameFolder,

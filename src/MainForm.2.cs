@@ -25,7 +25,7 @@ namespace PriroTix
             if (bounds.Width < 2 || bounds.Height < 2) { return; }
             // The outline ends at Width - 1 and Height - 1 because the right and bottom edges are
             // drawn one pixel beyond the given size.
-            using (SolidBrush fill = new SolidBrush(InactiveFill)) using (Pen border = new Pen(Color.FromArgb(102, 117, 135))) { e.Graphics.FillRectangle(fill, bounds); e.Graphics.DrawRectangle(border, 0, 0, bounds.Width - 1, bounds.Height - 1); }
+            using (SolidBrush fill = new SolidBrush(InactiveFill)) using (Pen border = new Pen(Theme.BorderStrong)) { e.Graphics.FillRectangle(fill, bounds); e.Graphics.DrawRectangle(border, 0, 0, bounds.Width - 1, bounds.Height - 1); }
             Rectangle content = Rectangle.FromLTRB(bounds.Left + Padding.Left, bounds.Top + Padding.Top, bounds.Right - Padding.Right, bounds.Bottom - Padding.Bottom);
             // If the padding uses up the whole area, the text falls back to the full button area.
             if (content.Width <= 0 || content.Height <= 0) { content = bounds; }

@@ -191,7 +191,7 @@ namespace PriroTix
                        "Startordner, alle Benutzer");
 
             // Tasks are added last and are not checked against registry or folder entries.
-            ReadTasks(list, System.IO.Path.Combine(Env.WindowsDir(), "System32", "Tasks"));
+            ReadTasks(list, Path.Combine(Env.WindowsDir(), "System32", "Tasks"));
             // Explain runs once over the complete list, so every entry, including tasks, gets an
             // Explanation and a Rating.
             foreach (AutostartEntry e in list) Explain(e);
@@ -212,7 +212,7 @@ namespace PriroTix
             try
             {
                 // A missing or empty root adds nothing.
-                if (string.IsNullOrEmpty(tasksRoot) || !System.IO.Directory.Exists(tasksRoot)) return;
+                if (string.IsNullOrEmpty(tasksRoot) || !Directory.Exists(tasksRoot)) return;
                 // TaskFiles reads the folders one at a time, so a folder that cannot be read (access
                 // denied without administrator rights) skips only its own tasks.
                 foreach (string f in TaskFiles(tasksRoot, new List<string>()))
@@ -226,7 +226,7 @@ namespace PriroTix
                         // test below relies on.
                         string rel = f.Substring(tasksRoot.Length).Replace('/', '\\').TrimStart('\\');
                         if (rel.StartsWith(@"Microsoft\Windows\", StringComparison.OrdinalIgnoreCase)) continue;
-                        string xml = System.IO.File.ReadAllText(f);
+                        string xml = File.ReadAllText(f);
                         AutostartEntry e = ParseTaskXml(xml, rel);
                         if (e != null) list.Add(e);
                     }
@@ -240,8 +240,8 @@ namespace PriroTix
         {
             try
             {
-                found.AddRange(System.IO.Directory.GetFiles(dir));
-                foreach (string sub in System.IO.Directory.GetDirectories(dir)) TaskFiles(sub, found);
+                found.AddRange(Directory.GetFiles(dir));
+                foreach (string sub in Directory.GetDirectories(dir)) TaskFiles(sub, found);
             }
             catch { /* ruhig */ }
             return found;
@@ -255,7 +255,7 @@ namespace PriroTix
         public static AutostartEntry ParseTaskXml(string xml, string relPath)
         {
             XmlDocument doc = new XmlDocument();
-            using (System.IO.StringReader sr = new System.IO.StringReader(xml))
+            using (StringReader sr = new StringReader(xml))
             {
                 XmlReaderSettings xrs = new XmlReaderSettings();
                 // With DTDs prohibited and no resolver, no external resources are fetched. A file

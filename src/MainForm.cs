@@ -119,8 +119,8 @@ namespace PriroTix
             Text = "DW FixIt-Kasten " + App.Version;
             Font = Theme.Body;
             AutoScaleMode = AutoScaleMode.Dpi;
-            MinimumSize = new System.Drawing.Size(740, 620);
-            ClientSize = new System.Drawing.Size(1000, 710);
+            MinimumSize = new Size(740, 620);
+            ClientSize = new Size(1000, 710);
             StartPosition = FormStartPosition.CenterScreen;
             // If no icon can be extracted from the executable path, the default form icon stays.
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (ArgumentException) { }
@@ -189,11 +189,11 @@ namespace PriroTix
                         AutoSize = true,
                         Text = tabs.TabPages[i].Text,
                         FlatStyle = FlatStyle.Flat,
-                        MinimumSize = new System.Drawing.Size(104, 35),
+                        MinimumSize = new Size(104, 35),
                         TabIndex = i,
                         Margin = new Padding(0, 0, 7, 0),
                         Padding = new Padding(12, 3, 12, 3),
-                        TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
+                        TextAlign = ContentAlignment.MiddleCenter,
                         UseVisualStyleBackColor = false,
                     };
                     item.AccessibleName = item.Text;
@@ -424,9 +424,9 @@ namespace PriroTix
             Theme.Outline(reload); Theme.Outline(open); Theme.Outline(refresh); Theme.Outline(help);
             Theme.DarkReadonly(protocol);
             Theme.DarkReadonly(autostartDetail);
-            lblDanger.ForeColor = Theme.HighContrast ? System.Drawing.SystemColors.WindowText : Theme.Warning;
-            footer.ForeColor = Theme.HighContrast ? System.Drawing.SystemColors.WindowText : Theme.Muted;
-            headerRow.Controls[1].ForeColor = Theme.HighContrast ? System.Drawing.SystemColors.WindowText : Theme.Muted;
+            lblDanger.ForeColor = Theme.HighContrast ? SystemColors.WindowText : Theme.Warning;
+            footer.ForeColor = Theme.HighContrast ? SystemColors.WindowText : Theme.Muted;
+            headerRow.Controls[1].ForeColor = Theme.HighContrast ? SystemColors.WindowText : Theme.Muted;
             info.Font = Theme.Body;
             log.Font = Theme.Mono;
             // Room for a two-line title plus a status line. With a font height of 16, this gives
@@ -503,7 +503,7 @@ namespace PriroTix
                     // Nothing is drawn unless the wrapper holds focus. Below 4 px the 2 px ring
                     // would not fit.
                     if (!surface.ContainsFocus || surface.Width < 4 || surface.Height < 4) return;
-                    using (var pen = new System.Drawing.Pen(Theme.FocusRing, 2f))
+                    using (var pen = new Pen(Theme.FocusRing, 2f))
                         args.Graphics.DrawRectangle(pen, 1, 1, surface.Width - 2, surface.Height - 2);
                 };
                 // The wrapper repaints when its inner control gains or loses focus, so the ring
@@ -528,7 +528,7 @@ namespace PriroTix
                 TabIndex = tabIndex,
             };
 
-        private static Label LabelOf(string text, System.Drawing.Font font) =>
+        private static Label LabelOf(string text, Font font) =>
             new Label { Text = text, AutoSize = true, Font = font, Margin = new Padding(3, 3, 3, 6) };
 
         private static void AttachText(RichTextBox text, string name, int tabIndex)
@@ -560,7 +560,7 @@ namespace PriroTix
 
         private static Color PhaseColor(Phase phase)
         {
-            if (Theme.HighContrast) return System.Drawing.SystemColors.WindowText;
+            if (Theme.HighContrast) return SystemColors.WindowText;
             if (phase == Phase.Error) return Theme.Danger;
             if (phase == Phase.Warning || phase == Phase.Unconfirmed) return Theme.Warning;
             if (phase == Phase.Success) return Theme.Success;
@@ -581,21 +581,21 @@ namespace PriroTix
             bool selected = (e.State & DrawItemState.Selected) != 0;
             bool highContrast = Theme.HighContrast;
             Color background = highContrast
-                ? selected ? System.Drawing.SystemColors.Highlight : System.Drawing.SystemColors.Window
+                ? selected ? SystemColors.Highlight : SystemColors.Window
                 : selected ? Theme.Surface3 : Theme.Surface;
             Color primaryText = highContrast
-                ? selected ? System.Drawing.SystemColors.HighlightText : System.Drawing.SystemColors.WindowText
+                ? selected ? SystemColors.HighlightText : SystemColors.WindowText
                 : Theme.Text;
             // In high contrast the status uses the same system text colour as the title. Outside
             // it, the phase colour only backs up the status words.
             Color status = highContrast ? primaryText : PhaseColor(states[e.Index].Phase);
-            using (var fill = new System.Drawing.SolidBrush(background))
+            using (var fill = new SolidBrush(background))
                 e.Graphics.FillRectangle(fill, e.Bounds);
             // The title gets two text lines plus 3 px. The status line takes what remains of the
             // item height. At font height 16 and item height 58 that is 35 px and 21 px.
             int titleHeight = list.Font.Height * 2 + 3;
-            var titleBounds = new System.Drawing.Rectangle(e.Bounds.X + 8, e.Bounds.Y + 1, Math.Max(1, e.Bounds.Width - 16), titleHeight);
-            var statusBounds = new System.Drawing.Rectangle(titleBounds.X, e.Bounds.Y + titleHeight + 1, titleBounds.Width, Math.Max(1, e.Bounds.Height - titleHeight - 2));
+            var titleBounds = new Rectangle(e.Bounds.X + 8, e.Bounds.Y + 1, Math.Max(1, e.Bounds.Width - 16), titleHeight);
+            var statusBounds = new Rectangle(titleBounds.X, e.Bounds.Y + titleHeight + 1, titleBounds.Width, Math.Max(1, e.Bounds.Height - titleHeight - 2));
             TextRenderer.DrawText(e.Graphics, actions[e.Index].Title, list.Font, titleBounds,
                 primaryText, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
             TextRenderer.DrawText(e.Graphics, PhaseLabel(states[e.Index].Phase) + (actions[e.Index].Risky ? " · Riskant" : ""),
@@ -603,8 +603,8 @@ namespace PriroTix
             if (highContrast) e.DrawFocusRectangle();
             else if (selected && list.Focused)
             {
-                var focus = System.Drawing.Rectangle.Inflate(e.Bounds, -1, -1);
-                using (var pen = new System.Drawing.Pen(Theme.FocusRing)) e.Graphics.DrawRectangle(pen, focus);
+                var focus = Rectangle.Inflate(e.Bounds, -1, -1);
+                using (var pen = new Pen(Theme.FocusRing)) e.Graphics.DrawRectangle(pen, focus);
             }
         }
 
@@ -615,16 +615,16 @@ namespace PriroTix
             var action = actions[i];
             var view = states[i];
             info.Clear();
-            WriteInfo(action.Title + "\n", Theme.Section, Theme.HighContrast ? System.Drawing.SystemColors.WindowText : Theme.Text);
+            WriteInfo(action.Title + "\n", Theme.Section, Theme.HighContrast ? SystemColors.WindowText : Theme.Text);
             WriteBlock("Wofür", action.Summary);
             WriteBlock("Was passiert", action.Effect);
             WriteBlock("Achtung", action.Warning);
             WriteBlock("Administratorrechte", action.NeedsAdmin ? "Windows fragt nur für diese Aktion nach." : "Nicht erforderlich.");
             if (action.NeedsRestart) WriteBlock("Neustart", "Nach erfolgreicher Ausführung erforderlich.");
-            WriteInfo("\nGeplante Schritte\n", Theme.Section, Theme.HighContrast ? System.Drawing.SystemColors.WindowText : Theme.Text);
+            WriteInfo("\nGeplante Schritte\n", Theme.Section, Theme.HighContrast ? SystemColors.WindowText : Theme.Text);
             for (int n = 0; n < action.Steps.Count; n++)
                 WriteInfo((n + 1) + ". " + action.Steps[n].Display + (action.Steps[n].Optional ? " (nicht kritisch)" : "") + "\n",
-                    Theme.Mono, Theme.HighContrast ? System.Drawing.SystemColors.WindowText : Theme.Text);
+                    Theme.Mono, Theme.HighContrast ? SystemColors.WindowText : Theme.Text);
             info.Select(0, 0);
             info.ScrollToCaret();
             status.SetStatus("Status: " + PhaseLabel(view.Phase), PhaseColor(view.Phase), view.Detail);
@@ -641,11 +641,11 @@ namespace PriroTix
         private void WriteBlock(string title, string body)
         {
             bool highContrast = Theme.HighContrast;
-            WriteInfo(title + ": ", Theme.Section, highContrast ? System.Drawing.SystemColors.WindowText : title == "Achtung" ? Theme.Warning : Theme.Text);
-            WriteInfo(body + "\n", Theme.Body, highContrast ? System.Drawing.SystemColors.WindowText : Theme.Muted);
+            WriteInfo(title + ": ", Theme.Section, highContrast ? SystemColors.WindowText : title == "Achtung" ? Theme.Warning : Theme.Text);
+            WriteInfo(body + "\n", Theme.Body, highContrast ? SystemColors.WindowText : Theme.Muted);
         }
 
-        private void WriteInfo(string value, System.Drawing.Font font, Color color)
+        private void WriteInfo(string value, Font font, Color color)
         {
             // New text is always appended at the end with its own colour and font, independent of
             // where the user placed the caret.
@@ -700,7 +700,7 @@ namespace PriroTix
             // The trimmed text decides the colour, but the line is appended unchanged to keep the
             // console's column alignment.
             string value = line.Trim();
-            Color color = Theme.HighContrast ? System.Drawing.SystemColors.WindowText :
+            Color color = Theme.HighContrast ? SystemColors.WindowText :
                 (Prefix(value, "FEHLER:") || Prefix(value, "ERGEBNIS: FEHLER")) ? Theme.Danger :
                 (IsWarning(value) || Prefix(value, "UNBESTÄTIGT:")) ? Theme.Warning :
                 (value.Equals("OK", StringComparison.OrdinalIgnoreCase) || value.Equals("ERGEBNIS: OK", StringComparison.OrdinalIgnoreCase)) ? Theme.Success :
@@ -906,7 +906,7 @@ namespace PriroTix
                 AutoScaleMode = AutoScaleMode.Dpi,
                 StartPosition = FormStartPosition.CenterParent,
                 FormBorderStyle = FormBorderStyle.FixedDialog,
-                ClientSize = new System.Drawing.Size(540, 335),
+                ClientSize = new Size(540, 335),
                 MinimizeBox = false,
                 MaximizeBox = false,
                 ShowInTaskbar = false,
